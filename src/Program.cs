@@ -64,11 +64,11 @@ namespace EndpointBridgeClient
                 return;
             }
 
-            // Zero means no port was given. The client asks for one only in Normal output mode;
-            // any other mode returns quietly instead of waiting on a prompt.
+            // Zero means no port was given. The client asks for one only in the interactive mode;
+            // silent and log-only runs return quietly instead of waiting on a prompt.
             if (options.LocalPort == 0)
             {
-                if (options.Output != OutputMode.Normal)
+                if (options.Verbosity == LogLevel.Silent || options.Output == OutputType.Log)
                 {
                     return;
                 }
@@ -82,7 +82,7 @@ namespace EndpointBridgeClient
             Logging.ConsoleLogger.WriteEssential($"Mode        : {options.TunnelType}");
             Logging.ConsoleLogger.WriteEssential($"Transport   : {options.TransportMode}");
 
-            if (!options.EnableCompression && options.TransportMode == TransportMode.WebSocket)
+            if (!options.EnableCompression && options.TransportMode == TransportMode.SignalR)
             {
                 Logging.ConsoleLogger.WriteVerbose("Compression : Disabled");
             }

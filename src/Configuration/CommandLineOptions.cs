@@ -323,10 +323,12 @@ namespace EndpointBridgeClient.Configuration
                     }
                 }
                 else if ((arg.Equals("-Server", StringComparison.OrdinalIgnoreCase) ||
-                         arg.Equals("--Server", StringComparison.OrdinalIgnoreCase)) &&
+                         arg.Equals("--Server", StringComparison.OrdinalIgnoreCase) ||
+                         arg.Equals("-ManagerUrl", StringComparison.OrdinalIgnoreCase) ||
+                         arg.Equals("--ManagerUrl", StringComparison.OrdinalIgnoreCase)) &&
                          i + 1 < args.Length)
                 {
-                    // "-Server" fills ManagerUrl, not the Server property.
+                    // "-Server" and "-ManagerUrl" fill ManagerUrl, not the Server property.
                     options.ManagerUrl = args[++i];
                 }
                 else if ((arg.Equals("-ApiKey", StringComparison.OrdinalIgnoreCase) ||
@@ -711,7 +713,7 @@ CONFIG FILE:
     Sample config file format (JSON):
     {
       ""localPort"": 5000,
-      ""Server"": ""https://manager.example.com"",
+      ""managerUrl"": ""https://manager.example.com"",
       ""apiKey"": ""your-api-key"",
       ""transportMode"": ""Ssh"",
       ""tunnelType"": ""Http"",

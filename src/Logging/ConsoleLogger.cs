@@ -55,7 +55,7 @@ public static class ConsoleLogger
     /// </summary>
     public static void WriteError(string message)
     {
-        if (_logLevel == LogLevel.None)
+        if (_logLevel == LogLevel.Silent)
         {
             return;
         }
@@ -75,11 +75,11 @@ public static class ConsoleLogger
     }
 
     /// <summary>
-    /// Prints essential message in gray/normal color (visible in all levels except None).
+    /// Prints essential message in gray/normal color (visible in all levels except Silent).
     /// </summary>
     public static void WriteEssential(string message)
     {
-        if (_logLevel == LogLevel.None)
+        if (_logLevel == LogLevel.Silent)
         {
             return;
         }
@@ -100,7 +100,7 @@ public static class ConsoleLogger
     /// </summary>
     public static void WriteWarning(string message)
     {
-        if (_logLevel is LogLevel.None or LogLevel.Normal)
+        if (_logLevel is LogLevel.Silent or LogLevel.Normal)
         {
             return;
         }
@@ -123,7 +123,7 @@ public static class ConsoleLogger
     /// </summary>
     public static void WriteInfo(string message)
     {
-        if (_logLevel is LogLevel.None or LogLevel.Normal)
+        if (_logLevel is LogLevel.Silent or LogLevel.Normal)
         {
             return;
         }
@@ -146,7 +146,7 @@ public static class ConsoleLogger
     /// </summary>
     public static void WriteSuccess(string message)
     {
-        if (_logLevel is LogLevel.None or LogLevel.Normal)
+        if (_logLevel is LogLevel.Silent or LogLevel.Normal)
         {
             return;
         }

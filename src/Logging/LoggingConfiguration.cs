@@ -21,7 +21,9 @@ public static class LoggingConfiguration
 
             if (!string.IsNullOrEmpty(logPath))
             {
-                logFilePath = logPath;
+                // log4net resolves a relative path against the exe folder; the user means the
+                // working directory.
+                logFilePath = Path.GetFullPath(logPath);
             }
             else
             {

@@ -226,7 +226,7 @@ public class TransportOrchestrator
             {
                 // Polls every 500 ms, because a disconnect shows only as a state change when retry
                 // is on.
-                while (!cts.Token.IsCancellationRequested && _transport.State != TransportState.Disconnected)
+                while (!cts.Token.IsCancellationRequested && _transport.State != ConnectionState.Disconnected)
                 {
                     await Task.Delay(500, cts.Token);
                 }
@@ -238,7 +238,7 @@ public class TransportOrchestrator
             }
 
             // Check if we should retry after unexpected disconnect
-            if (_transport.State == TransportState.Disconnected && _shouldRetry)
+            if (_transport.State == ConnectionState.Disconnected && _shouldRetry)
             {
                 // Connection was lost unexpectedly - attempt reconnection
                 ConsoleLogger.WriteWarning($"{transportName} connection lost unexpectedly.");

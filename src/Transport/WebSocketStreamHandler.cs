@@ -271,7 +271,7 @@ internal class WebSocketStreamHandler {
     /// <summary>
     /// Close the WebSocket connection.
     /// </summary>
-    public void Close(int? closeStatus, string? closeDescription) {
+    public void Close(int? closeStatus = null, string? closeDescription = null) {
         // Cancelling first stops the read loop and any pending send or connect before the socket
         // is closed.
         _cts.Cancel();
