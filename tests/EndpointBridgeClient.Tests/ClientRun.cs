@@ -25,7 +25,7 @@ internal sealed class ClientRun : IDisposable
             RedirectStandardError = true,
             UseShellExecute = false
         };
-        startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "EndpointBridgeClient.dll"));
+        startInfo.ArgumentList.Add(ClientDll);
         foreach (var arg in args) startInfo.ArgumentList.Add(arg);
         startInfo.Environment["HOME"] = Home;
         _process = new Process { StartInfo = startInfo };
@@ -34,6 +34,22 @@ internal sealed class ClientRun : IDisposable
         _process.Start();
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
+    }
+
+    /// <summary>
+    /// The client's own build output of the same configuration: the copy beside the tests would
+    /// run with the tests' framework list.
+    /// </summary>
+    private static string ClientDll
+    {
+        get
+        {
+            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+            var root = output;
+            while (!File.Exists(Path.Combine(root.FullName, "EndpointBridgeClient.slnx")))
+                root = root.Parent!;
+            return Path.Combine(root.FullName, "src", "bin", output.Parent!.Name, output.Name, "EndpointBridgeClient.dll");
+        }
     }
 
     public static ClientRun Start(params string[] args) => new(args, null);
