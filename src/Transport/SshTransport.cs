@@ -21,6 +21,11 @@ public class SshTransport : IConnectionTransport
     private bool _forwardEstablished;
     private bool _stopping;
 
+    /// <summary>
+    /// The key pair's folder, which also holds the known-hosts file for the bridge's SSH host.
+    /// </summary>
+    private string SshDirectory => Path.GetDirectoryName(_config!.SshPrivateKeyPath)!;
+
     public TransportMode Mode => TransportMode.Ssh;
     public bool IsConnected => _forwardEstablished && _sshProcess is { HasExited: false };
     public ConnectionState State => IsConnected
@@ -63,7 +68,7 @@ public class SshTransport : IConnectionTransport
                     Enabled = config.PathFilteringEnabled
                 },
                 RetryIntervalSeconds = config.RetryPolicy.RetryIntervalSeconds,
-                PublicKey = (await File.ReadAllTextAsync(config.SshPrivateKeyPath + ".pub", cancellationToken)).Trim()
+                PublicKey = (await File.ReadAllTextAsync(SshKeyManager.GetPublicKeyPath(SshDirectory), cancellationToken)).Trim()
             };
 
             var createUrl = $"https://{config.ServerUrl}/Connection/Create";
@@ -131,7 +136,6 @@ public class SshTransport : IConnectionTransport
     /// </summary>
     private async Task<string?> StartSshAsync(TunnelResponse tunnel, CancellationToken cancellationToken)
     {
-        var sshDir = Path.GetDirectoryName(_config!.SshPrivateKeyPath)!;
         var startInfo = new ProcessStartInfo("ssh")
         {
             RedirectStandardInput = true,
@@ -143,13 +147,13 @@ public class SshTransport : IConnectionTransport
         foreach (var arg in new[]
         {
             "-v", "-N", "-T",
-            "-i", _config.SshPrivateKeyPath,
+            "-i", _config!.SshPrivateKeyPath,
             "-o", "IdentitiesOnly=yes",
             "-o", "BatchMode=yes",
             "-o", "ExitOnForwardFailure=yes",
             "-o", "ServerAliveInterval=15",
             "-o", "StrictHostKeyChecking=accept-new",
-            "-o", $"UserKnownHostsFile={Path.Combine(sshDir, "known_hosts")}",
+            "-o", $"UserKnownHostsFile={Path.Combine(SshDirectory, "known_hosts")}",
             "-R", $"{tunnel.AssignedPort}:localhost:{_config.LocalPort}",
             tunnel.ConnectionString
         })
