@@ -26,8 +26,6 @@ public class Tunnel
     public string? AccessKey { get; set; }
     public int AssignedPort { get; set; }
     public int? PublicPort { get; set; }
-    public string? PublicKey { get; set; }
-    public DateTime LastSeen { get; set; } = DateTime.UtcNow;
     public List<DebugLogEntry> Logs { get; } = new();
     public CancellationTokenSource Closed { get; } = new();
     public ConcurrentDictionary<string, Socket> TcpStreams { get; } = new();

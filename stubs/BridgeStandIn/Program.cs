@@ -58,7 +58,7 @@ app.MapPost("/Connection/Create", (HttpRequest request, CreateTunnelRequest body
     // A retry of the same tunnel replaces the one it left behind.
     bridge.Close(body.Key);
     var assignedPort = Bridge.FreeLoopbackPort();
-    var tunnel = new Tunnel { Key = body.Key, Request = body, Transport = TransportMode.Ssh, AssignedPort = assignedPort, PublicKey = body.PublicKey };
+    var tunnel = new Tunnel { Key = body.Key, Request = body, Transport = TransportMode.Ssh, AssignedPort = assignedPort };
     if (body.TunnelType == TunnelType.Tcp)
         tunnel.PublicPort = assignedPort;
     var error = bridge.Register(tunnel, request.Headers["X-API-Key"]);

@@ -38,10 +38,9 @@ public class TunnelHub(Bridge bridge) : Hub
         };
     }
 
+    /// <summary>A tunnel lives as long as its connection, so a heartbeat needs no bookkeeping.</summary>
     public void Heartbeat(string key)
     {
-        if (bridge.Find(key) is { } tunnel)
-            tunnel.LastSeen = DateTime.UtcNow;
     }
 
     public void CloseTunnel(string key) => bridge.Close(key);
