@@ -14,9 +14,9 @@ internal sealed class ClientRun : IDisposable
 
     public string Home { get; }
 
-    private ClientRun(string[] args, string? home)
+    private ClientRun(string[] args)
     {
-        Home = home ?? Directory.CreateTempSubdirectory("ebc-home").FullName;
+        Home = Directory.CreateTempSubdirectory("ebc-home").FullName;
         var startInfo = new ProcessStartInfo("dotnet")
         {
             WorkingDirectory = Home,
@@ -52,15 +52,11 @@ internal sealed class ClientRun : IDisposable
         }
     }
 
-    public static ClientRun Start(params string[] args) => new(args, null);
-
-    public static ClientRun StartIn(string home, params string[] args) => new(args, home);
+    public static ClientRun Start(params string[] args) => new(args);
 
     public string Output { get { lock (_output) return _output.ToString(); } }
 
     public StreamWriter Input => _process.StandardInput;
-
-    public bool HasExited => _process.HasExited;
 
     /// <summary>
     /// Waits until the output holds <paramref name="text"/>; fails with the output so far.
