@@ -4,6 +4,9 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 data="$here/.local"
+# One CA per checkout, trusted under its own name, so that several checkouts on one machine
+# (a clean clone for CI beside a working copy) keep their stand-ins trusted.
+id=$(echo "$here" | md5sum | cut -c1-8)
 mkdir -p "$data" /run/sshd
 
 if [ ! -x /usr/sbin/sshd ] || ! grep -q myhostname /etc/nsswitch.conf; then
@@ -15,10 +18,10 @@ grep -q '^hosts:.*myhostname' /etc/nsswitch.conf || sed -i 's/^hosts:\s*files/& 
 
 if [ ! -f "$data/ca.key" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$data/ca.key" -out "$data/ca.crt" \
-        -subj "/CN=Bridge Stand-in Local CA" \
+        -subj "/CN=Bridge Stand-in Local CA $id" \
         -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
 fi
-cp "$data/ca.crt" /usr/local/share/ca-certificates/bridge-standin-ca.crt
+cp "$data/ca.crt" "/usr/local/share/ca-certificates/bridge-standin-ca-$id.crt"
 update-ca-certificates >/dev/null
 
 [ -f "$data/ssh_host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N "" -f "$data/ssh_host_ed25519_key"
