@@ -286,8 +286,8 @@ public class Bridge(IHubContext<TunnelHub> hub, IConfiguration configuration, IL
                 catch { break; }
 
                 var source = received.RemoteEndPoint;
-                var isNew = !tunnel.UdpSessions.ContainsKey(source.ToString());
-                var session = (Id: isNew ? Guid.NewGuid().ToString() : tunnel.UdpSessions[source.ToString()].Id, LastSeen: DateTime.UtcNow);
+                var isNew = !tunnel.UdpSessions.TryGetValue(source.ToString(), out var known);
+                var session = (Id: isNew ? Guid.NewGuid().ToString() : known.Id, LastSeen: DateTime.UtcNow);
                 tunnel.UdpSessions[source.ToString()] = session;
                 if (isNew)
                 {

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace EndpointBridgeClient.Tests;
@@ -16,11 +15,7 @@ internal sealed class LoopbackManager : IDisposable
 
     public LoopbackManager(Func<HttpListenerRequest, (int status, string body)> answer)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}";
+        Url = $"http://127.0.0.1:{LocalService.FreePort()}";
         _listener.Prefixes.Add(Url + "/");
         _listener.Start();
         _ = Task.Run(async () =>
