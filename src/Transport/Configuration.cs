@@ -1,3 +1,4 @@
+using EndpointBridge.Models.SignalR;
 using EndpointBridge.Models.Tunnel;
 using EndpointBridgeClient.Configuration;
 
@@ -47,6 +48,32 @@ namespace EndpointBridgeClient.Transport
 
         // Connection Options  
         public bool EnableCompression { get; set; } = true;
+
+        /// <summary>
+        /// The tunnel settings that the bridge receives, over SignalR and over SSH alike.
+        /// </summary>
+        public CreateTunnelRequest ToTunnelRequest() => new()
+        {
+            Key = TunnelKey,
+            TunnelType = TunnelType,
+            WebDebugEnabled = WebDebugEnabled,
+            ExpiresInHours = ExpiresInHours,
+            CustomSubdomain = CustomSubdomain,
+            IpRestriction = new IpRestrictionSettings
+            {
+                AllowedIps = AllowedIps,
+                DeniedIps = DeniedIps,
+                Enabled = IpRestrictionEnabled
+            },
+            TunnelAccessKeyEnabled = EnableTunnelAccessKey,
+            PathFiltering = new PathFilteringSettings
+            {
+                AllowedPaths = AllowedPaths,
+                DeniedPaths = DeniedPaths,
+                Enabled = PathFilteringEnabled
+            },
+            RetryIntervalSeconds = RetryPolicy?.RetryIntervalSeconds ?? 0
+        };
     }
 
     /// <summary>

@@ -196,28 +196,7 @@ public class SignalRTransport : IConnectionTransport, IAsyncDisposable
         if (_config == null || _connection == null)
             return new TunnelRegistrationResult { Success = false, ErrorMessage = "Config or connection is null" };
 
-        var request = new CreateTunnelRequest
-        {
-            Key = _config.TunnelKey,
-            TunnelType = _config.TunnelType,
-            WebDebugEnabled = _config.WebDebugEnabled,
-            ExpiresInHours = _config.ExpiresInHours,
-            CustomSubdomain = _config.CustomSubdomain,
-            IpRestriction = new IpRestrictionSettings
-            {
-                AllowedIps = _config.AllowedIps,
-                DeniedIps = _config.DeniedIps,
-                Enabled = _config.IpRestrictionEnabled
-            },
-            TunnelAccessKeyEnabled = _config.EnableTunnelAccessKey,
-            PathFiltering = new PathFilteringSettings
-            {
-                AllowedPaths = _config.AllowedPaths,
-                DeniedPaths = _config.DeniedPaths,
-                Enabled = _config.PathFilteringEnabled
-            },
-            RetryIntervalSeconds = _config.RetryPolicy?.RetryIntervalSeconds ?? 0
-        };
+        var request = _config.ToTunnelRequest();
 
         return await _connection.InvokeAsync<TunnelRegistrationResult>(
             "RegisterTunnel", _config.ApiKey, request, cancellationToken);

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
-using EndpointBridge.Models.SignalR;
 using EndpointBridge.Models.Tunnel;
 using EndpointBridgeClient.Authentication;
 using EndpointBridgeClient.Models;
@@ -47,29 +46,8 @@ public class SshTransport : IConnectionTransport
         _config = config;
         try
         {
-            var request = new CreateTunnelRequest
-            {
-                Key = config.TunnelKey,
-                TunnelType = config.TunnelType,
-                WebDebugEnabled = config.WebDebugEnabled,
-                ExpiresInHours = config.ExpiresInHours,
-                CustomSubdomain = config.CustomSubdomain,
-                IpRestriction = new IpRestrictionSettings
-                {
-                    AllowedIps = config.AllowedIps,
-                    DeniedIps = config.DeniedIps,
-                    Enabled = config.IpRestrictionEnabled
-                },
-                TunnelAccessKeyEnabled = config.EnableTunnelAccessKey,
-                PathFiltering = new PathFilteringSettings
-                {
-                    AllowedPaths = config.AllowedPaths,
-                    DeniedPaths = config.DeniedPaths,
-                    Enabled = config.PathFilteringEnabled
-                },
-                RetryIntervalSeconds = config.RetryPolicy.RetryIntervalSeconds,
-                PublicKey = (await File.ReadAllTextAsync(SshKeyManager.GetPublicKeyPath(SshDirectory), cancellationToken)).Trim()
-            };
+            var request = config.ToTunnelRequest();
+            request.PublicKey = (await File.ReadAllTextAsync(SshKeyManager.GetPublicKeyPath(SshDirectory), cancellationToken)).Trim();
 
             var createUrl = $"https://{config.ServerUrl}/Connection/Create";
             LogInfo?.Invoke($"Requesting SSH tunnel: {createUrl}");
