@@ -10,4 +10,8 @@ public class TunnelResponse
     public string ConnectionString { get; set; } = string.Empty;
     public int AssignedPort { get; set; }
     public int? PublicPort { get; set; }
+    /// <summary>
+    /// The key that the tunnel's visitors must send; null when none was asked for.
+    /// </summary>
+    public string? TunnelAccessKey { get; set; }
 }

@@ -81,6 +81,7 @@ public class SshTransport : IConnectionTransport
                 AssignedPort = tunnel.AssignedPort,
                 SubDomain = tunnel.SubDomain,
                 PublicPort = tunnel.PublicPort,
+                TunnelAccessKey = tunnel.TunnelAccessKey,
                 TunnelType = Enum.TryParse<TunnelType>(tunnel.TunnelType, true, out var type) ? type : config.TunnelType,
                 ExpiresAt = config.ExpiresInHours.HasValue
                     ? DateTime.UtcNow.AddHours(config.ExpiresInHours.Value)

@@ -171,8 +171,8 @@ public class TransportOrchestrator
                 return;
             }
 
-            // Success - reset attempt count for future disconnects
-            attemptCount = 0;
+            // Success - the attempt that succeeded is the one that counts for future disconnects
+            attemptCount = 1;
 
             ConsoleLogger.WriteSuccess("Tunnel active");
             Console.WriteLine();
@@ -284,7 +284,7 @@ public class TransportOrchestrator
         {
             RetryPolicyType.NoRetry => false,
             RetryPolicyType.Unlimited => true,
-            RetryPolicyType.Limited => currentAttempt < policy.RetryCount,
+            RetryPolicyType.Limited => currentAttempt <= policy.RetryCount,
             _ => false
         };
 

@@ -74,7 +74,8 @@ app.MapPost("/Connection/Create", (HttpRequest request, CreateTunnelRequest body
         TunnelType = body.TunnelType.ToString().ToLowerInvariant(),
         ConnectionString = $"ssh://{Environment.UserName}@localhost:{ssh.Port}",
         AssignedPort = assignedPort,
-        PublicPort = tunnel.PublicPort
+        PublicPort = tunnel.PublicPort,
+        TunnelAccessKey = tunnel.AccessKey
     });
 });
 

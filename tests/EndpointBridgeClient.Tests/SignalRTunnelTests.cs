@@ -104,7 +104,8 @@ public class SignalRTunnelTests
             "-RetryPolicy", "Limited", "-RetryCount", "2", "-RetryInterval", "1");
         Assert.Equal(0, second.WaitForExit());
         Assert.Contains("already in use", second.Output);
-        Assert.Contains("Reconnection attempt #2", second.Output);
+        Assert.Contains("Retry attempt 2 of 2", second.Output);
+        Assert.Contains("Reconnection attempt #3", second.Output);
         Assert.Contains("Max retry attempts (2) exceeded", second.Output);
     }
 

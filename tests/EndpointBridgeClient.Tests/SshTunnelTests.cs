@@ -22,11 +22,13 @@ public class SshTunnelTests
         await using var service = new LocalService();
         using var http = new HttpClient();
         string url;
-        using (var run = StartSsh(keyDir, service.Port, "-ApiKey", StandIn.ApiKey))
+        using (var run = StartSsh(keyDir, service.Port, "-ApiKey", StandIn.ApiKey, "-EnableTunnelAccessKey"))
         {
             url = SignalRTunnelTests.PublicUrl(run);
             Assert.Contains("Transport   : Ssh", run.Output);
-            Assert.Equal("hello", await http.GetStringAsync(url + "/hello"));
+            var accessKey = Regex.Match(run.WaitFor("Tunnel Access Key: "), @"Tunnel Access Key: (\S+)").Groups[1].Value;
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(url + "/hello")).StatusCode);
+            Assert.Equal("hello", await http.GetStringAsync(url + "/hello?accessKey=" + accessKey));
             Assert.Equal(StandIn.ApiKey, File.ReadAllText(Path.Combine(keyDir, "apikey")));
 
             run.Interrupt();
@@ -64,6 +66,7 @@ public class SshTunnelTests
 
         Process.Start("pkill", ["-f", $"UserKnownHostsFile={keyDir}/known_hosts"])!.WaitForExit();
         run.WaitFor("SSH connection lost unexpectedly.");
+        run.WaitFor("Retry attempt 1 of");
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (Regex.Matches(run.Output, "Tunnel active").Count < 2 && DateTime.UtcNow < deadline)
             Thread.Sleep(200);
