@@ -145,11 +145,11 @@ namespace EndpointBridgeClient
 
             // All three hooks close the tunnel with the same call, so it is shut down whether the
             // process exits normally, crashes, or leaves a task fault unobserved.
-            AppDomain.CurrentDomain.ProcessExit += async (_, __) => await orchestrator.CloseAsync(false);
+            // Each handler waits synchronously for the close, because the process may end as soon
+            // as a handler returns.
+            AppDomain.CurrentDomain.ProcessExit += (_, __) => orchestrator.CloseAsync(false).Wait();
             AppDomain.CurrentDomain.UnhandledException +=
-                async (_, __) => await orchestrator.CloseAsync(false);
-            // This handler waits synchronously for the close, because it cannot be async like the
-            // other two.
+                (_, __) => orchestrator.CloseAsync(false).Wait();
             TaskScheduler.UnobservedTaskException +=
                 (_, __) => orchestrator.CloseAsync(false).Wait();
 

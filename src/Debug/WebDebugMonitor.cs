@@ -19,6 +19,7 @@ namespace EndpointBridgeClient.Debug
         private readonly HttpClient _http;
         private CancellationTokenSource? _cancellation;
         private string? _apiDebugLogsUrl;
+        private Task? _polling;
 
         public WebDebugMonitor(HttpClient http)
         {
@@ -35,7 +36,7 @@ namespace EndpointBridgeClient.Debug
             _apiDebugLogsUrl = apiDebugLogsUrl;
 
             // Start background task to poll logs
-            Task.Run(async () =>
+            _polling = Task.Run(async () =>
             {
                 // Counts entries already printed in this session; it lives inside the task so each
                 // call starts again from zero and reprints the whole log.
@@ -203,10 +204,11 @@ namespace EndpointBridgeClient.Debug
             {
                 try
                 {
-                    // Cancelling first ends the poll loop's pending GetAsync or Delay, so no
-                    // further log lines should print under the summary; the summary request itself
-                    // runs without a token.
+                    // Cancelling first ends the poll loop's pending GetAsync or Delay, and waiting
+                    // for the loop lets entries it is printing finish, so no further log lines
+                    // print under the summary; the summary request itself runs without a token.
                     _cancellation.Cancel();
+                    await _polling!;
 
                     // Fetch and display final stats
                     if (!string.IsNullOrEmpty(_apiDebugLogsUrl))

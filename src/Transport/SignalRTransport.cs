@@ -154,7 +154,10 @@ public class SignalRTransport : IConnectionTransport, IAsyncDisposable
 
             LogSuccess?.Invoke("Tunnel registered successfully");
 
-            // Start heartbeat loop in background
+            // Start heartbeat loop in background; a loop left from an earlier attempt is cancelled
+            // first, as it would otherwise go on over the new connection.
+            _heartbeatCts?.Cancel();
+            _heartbeatCts?.Dispose();
             _heartbeatCts = new CancellationTokenSource();
             // The loop is fire-and-forget, so its exceptions are caught inside it. It stops by
             // itself once IsConnected turns false, which is why OnReconnected must start it again.
@@ -633,8 +636,9 @@ public class SignalRTransport : IConnectionTransport, IAsyncDisposable
             }
         }
 
-        // If no Cookie header from browser but we have stored cookies, add them
-        if (cookieStore != null && cookieStore.HasCookies && !request.Headers.ContainsKey("Cookie"))
+        // If no Cookie header from browser but we have stored cookies, add them; the lookup ignores
+        // case like the loop above, which already merged them into a browser header keyed "cookie".
+        if (cookieStore != null && cookieStore.HasCookies && !request.Headers.Keys.Any(k => k.Equals("Cookie", StringComparison.OrdinalIgnoreCase)))
         {
             var localCookies = cookieStore.GetCookieHeader();
             httpRequest.Headers.TryAddWithoutValidation("Cookie", localCookies);
@@ -809,7 +813,8 @@ public class SignalRTransport : IConnectionTransport, IAsyncDisposable
     {
         if (_tcpStreams.TryRemove(streamId, out var handler))
         {
-            handler.Close();
+            // Closes as an end of stream, after the data that came before it.
+            handler.WriteData([], true);
             LogVerbose?.Invoke($"TCP stream closed: {streamId}");
         }
     }
@@ -959,7 +964,9 @@ public class SignalRTransport : IConnectionTransport, IAsyncDisposable
         catch (Exception ex)
         {
             LogError?.Invoke($"WebSocket open error: {ex.Message}");
-            // The exception path does not remove the handler. Only the result-failure branch does.
+            // The handler is removed, as in the result-failure branch, and its local socket closed.
+            if (_webSocketStreams.TryRemove(data.StreamId, out var failed))
+                failed.Close();
             await _connection!.InvokeAsync("WebSocketConnected", new WebSocketConnectedData
             {
                 StreamId = data.StreamId,

@@ -128,10 +128,9 @@ internal class WebSocketStreamHandler {
             // If we have cookies and no Cookie header from browser, add our cookies
             if (_cookieStore != null && _cookieStore.HasCookies)
             {
-                // The lookup is case-sensitive, so a browser header keyed "cookie" still counts as
-                // absent. The stored cookies are then set again here, replacing the value written
-                // for it in the loop above.
-                if (_headers == null || !_headers.ContainsKey("Cookie"))
+                // The lookup ignores case like the loop above, so a browser header keyed "cookie"
+                // keeps the merged value written for it there.
+                if (_headers == null || !_headers.Keys.Any(k => k.Equals("Cookie", StringComparison.OrdinalIgnoreCase)))
                 {
                     var cookieValue = _cookieStore.GetCookieHeader();
                     _webSocket.Options.SetRequestHeader("Cookie", cookieValue);

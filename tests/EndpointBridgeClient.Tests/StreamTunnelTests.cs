@@ -17,13 +17,13 @@ public class StreamTunnelTests
 
     /// <summary>
     /// Echoes each connection; "bye" makes the local side close it. Completes a connection's
-    /// task when the outside peer's close reaches the local side.
+    /// task with the text it received when the outside peer's close reaches the local side.
     /// </summary>
-    internal static (int port, List<Task> closed) StartTcpEcho()
+    internal static (int port, List<Task<string>> closed) StartTcpEcho()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var closed = new List<Task>();
+        var closed = new List<Task<string>>();
         _ = Task.Run(async () =>
         {
             while (true)
@@ -33,13 +33,21 @@ public class StreamTunnelTests
                 {
                     using var stream = client.GetStream();
                     var buffer = new byte[1024];
+                    var received = new StringBuilder();
                     int read;
-                    while ((read = await stream.ReadAsync(buffer)) > 0)
+                    try
                     {
-                        if (Encoding.UTF8.GetString(buffer, 0, read) == "bye") break;
-                        await stream.WriteAsync(buffer.AsMemory(0, read));
+                        while ((read = await stream.ReadAsync(buffer)) > 0)
+                        {
+                            if (Encoding.UTF8.GetString(buffer, 0, read) == "bye") break;
+                            received.Append(Encoding.UTF8.GetString(buffer, 0, read));
+                            await stream.WriteAsync(buffer.AsMemory(0, read));
+                        }
                     }
+                    // The echo of data whose sender has gone may meet a closed connection.
+                    catch (IOException) { }
                     client.Close();
+                    return received.ToString();
                 }));
             }
         });
@@ -75,6 +83,14 @@ public class StreamTunnelTests
         Assert.Equal("again", await Exchange(second.GetStream(), "again"));
         // The local close reaches the outside peer as end of stream.
         Assert.Equal("", await Exchange(second.GetStream(), "bye"));
+
+        // Data sent just before the outside close still reaches the local service.
+        using (var sender = new TcpClient("127.0.0.1", port))
+        {
+            await sender.GetStream().WriteAsync(Encoding.UTF8.GetBytes("last words"));
+        }
+        Assert.True(SpinWait.SpinUntil(() => closed.Count > 2, TimeSpan.FromSeconds(10)));
+        Assert.Equal("last words", await closed[2].WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]

@@ -24,8 +24,8 @@ internal class TcpStreamHandler : StreamHandlerBase
     // Track connection state - don't send data until connected
     private int _isConnected;
     /// <summary>
-    /// Holds server data that arrives before the local connection is up; drained once by
-    /// FlushPendingDataAsync in arrival order.
+    /// Holds server data that arrives before the local connection is up; drained by
+    /// FlushPendingDataAsync in arrival order until it stays empty.
     /// </summary>
     private readonly Queue<(byte[] data, bool isEnd)> _pendingData = new();
 
@@ -79,9 +79,8 @@ internal class TcpStreamHandler : StreamHandlerBase
 
             _stream = _client.GetStream();
 
-            // The flag is set before flushing so WriteData calls from here on write directly; data
-            // queued in between is still in the queue the flush drains.
-            Interlocked.Exchange(ref _isConnected, 1);
+            // The flush sets the flag once the queue is empty, so WriteData calls queue until then
+            // and none overtakes buffered data.
             await FlushPendingDataAsync();
 
             _logVerbose?.Invoke($"[TCP:{ShortId}] Starting read loop from local service");
@@ -183,22 +182,25 @@ internal class TcpStreamHandler : StreamHandlerBase
             return;
         }
 
-        // If we're not connected yet, buffer the data
-        if (_isConnected == 0)
+        // If we're not connected yet, buffer the data; the flag is read under the lock that the
+        // flush sets it under, so nothing is queued after the flush has finished.
+        lock (_pendingData)
         {
-            lock (_pendingData)
+            if (_isConnected == 0)
             {
                 _logVerbose?.Invoke($"[TCP:{ShortId}] Not connected yet, buffering {data.Length} bytes (isEnd={isEndOfStream})");
                 _pendingData.Enqueue((data, isEndOfStream));
+                return;
             }
-            return;
         }
 
         // Handle connection close
         if (isEndOfStream)
         {
             _logVerbose?.Invoke($"[TCP:{ShortId}] Received end-of-stream from server, closing");
-            Close();
+            // Closes behind the write lock, so writes already waiting for it reach the local
+            // service first.
+            _ = _writeLock.WaitAsync().ContinueWith(_ => { Close(); _writeLock.Release(); });
             return;
         }
 
@@ -249,6 +251,8 @@ internal class TcpStreamHandler : StreamHandlerBase
         {
             if (_pendingData.Count == 0)
             {
+                // WriteData writes directly from here on, after all buffered data.
+                Interlocked.Exchange(ref _isConnected, 1);
                 return;
             }
 
@@ -282,6 +286,9 @@ internal class TcpStreamHandler : StreamHandlerBase
                 await WriteDataAsync(data);
             }
         }
+
+        // Data queued while these were written is drained by the next pass.
+        await FlushPendingDataAsync();
     }
 
     /// <summary>

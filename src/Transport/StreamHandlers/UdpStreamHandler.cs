@@ -27,8 +27,8 @@ internal class UdpStreamHandler : StreamHandlerBase
     {
         _sendResponse = sendResponse;
         // Port 0 lets the OS pick an ephemeral port; replies from the local service come back to
-        // this socket.
-        _client = new UdpClient(0); // Bind to random port
+        // this socket, which listens on loopback only.
+        _client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)); // Bind to random port
         // Datagrams always go to the loopback address on the configured port.
         _localEndpoint = new IPEndPoint(IPAddress.Loopback, _localPort);
     }
@@ -61,6 +61,11 @@ internal class UdpStreamHandler : StreamHandlerBase
                 try
                 {
                     var result = await _client.ReceiveAsync(_cts.Token);
+                    // Only the local service's datagrams belong to this session.
+                    if (!result.RemoteEndPoint.Equals(_localEndpoint))
+                    {
+                        continue;
+                    }
 
                     _logVerbose?.Invoke($"[UDP:{ShortId}] Received {result.Buffer.Length} bytes from local service");
 
@@ -79,6 +84,11 @@ internal class UdpStreamHandler : StreamHandlerBase
                 catch (SocketException ex) when (ex.SocketErrorCode == SocketError.OperationAborted)
                 {
                     break;
+                }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                    // An earlier datagram found no listener on the local port; later replies
+                    // still belong to this session, so the loop goes on.
                 }
             }
         }
