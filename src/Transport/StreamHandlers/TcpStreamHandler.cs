@@ -138,22 +138,19 @@ internal class TcpStreamHandler : StreamHandlerBase
                     break;
                 }
 
+                _logVerbose?.Invoke($"[TCP:{ShortId}] Read {bytesRead} bytes from local service, sending to server");
 
+                if (!IsClosed)
                 {
-                    _logVerbose?.Invoke($"[TCP:{ShortId}] Read {bytesRead} bytes from local service, sending to server");
+                    // A fresh copy is sent because the pooled buffer is reused by the next
+                    // read and returned in finally.
+                    byte[] data = new byte[bytesRead];
+                    Array.Copy(buffer, data, bytesRead);
 
-                    if (!IsClosed)
-                    {
-                        // A fresh copy is sent because the pooled buffer is reused by the next
-                        // read and returned in finally.
-                        byte[] data = new byte[bytesRead];
-                        Array.Copy(buffer, data, bytesRead);
+                    // Send to server via SignalR
+                    await _sendData(_sessionId, data, false);
 
-                        // Send to server via SignalR
-                        await _sendData(_sessionId, data, false);
-
-                        _logVerbose?.Invoke($"[TCP:{ShortId}] Sent {bytesRead} bytes to server via SignalR");
-                    }
+                    _logVerbose?.Invoke($"[TCP:{ShortId}] Sent {bytesRead} bytes to server via SignalR");
                 }
             }
         }
